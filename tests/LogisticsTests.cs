@@ -21,13 +21,6 @@ namespace QuavaVex.QuantumConduit.Tests
             Assert.Equal((50 - arrived, arrived), (supply.storage[0].count, demand.storage[0].count));
         }
 
-        static byte[] Save(IModCanSave plugin)
-        {
-            MemoryStream stream = new MemoryStream();
-            using (BinaryWriter writer = new BinaryWriter(stream)) plugin.Export(writer);
-            return stream.ToArray();
-        }
-
         [Theory]
         [InlineData(true)]
         [InlineData(false)]

@@ -74,12 +74,6 @@ namespace QuavaVex.QuantumConduit.Tests
             Assert.Equal(52, box.grids[0].count);
         }
 
-        static byte[] Save(IModCanSave plugin)
-        {
-            MemoryStream stream = new MemoryStream();
-            using (BinaryWriter writer = new BinaryWriter(stream)) plugin.Export(writer);
-            return stream.ToArray();
-        }
         static void Load(IModCanSave plugin, byte[] data) { plugin.Import(new BinaryReader(new MemoryStream(data))); }
         static byte[] Credit(int version, params long[] values)
         {

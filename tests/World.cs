@@ -26,9 +26,9 @@ namespace QuavaVex.QuantumConduit.Tests
             if (Plugin != null) Call(Plugin, "OnDestroy");
             Chainloader.PluginInfos.Clear(); Console.SetOut(console);
         }
-        internal static void Call(object target, string method) { target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, null); }
+        internal static void Call(object target, string method) { target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.Invoke(target, null); }
         /// <summary>
-        /// Creates a plugin, registers it under its own id and calls its Awake.
+        /// Creates a plugin, registers it under its own id and calls its Awake, where it has one.
         /// </summary>
         internal static T Load<T>() where T : BaseUnityPlugin, new()
         {
@@ -45,6 +45,12 @@ namespace QuavaVex.QuantumConduit.Tests
             Plugin = Load<Plugin>();
             Set("Performance", "TimeBudgetMilliseconds", 10.0);
             return Plugin;
+        }
+        protected static byte[] Save(crecheng.DSPModSave.IModCanSave plugin)
+        {
+            MemoryStream stream = new MemoryStream();
+            using (BinaryWriter writer = new BinaryWriter(stream)) plugin.Export(writer);
+            return stream.ToArray();
         }
         protected void Set<T>(string section, string key, T value)
         {
@@ -68,6 +74,8 @@ namespace QuavaVex.QuantumConduit.Tests
             Logic = new GameLogic { main = new GameMain(), data = Data };
             LDB.items = new ItemProtoSet(); RecipeProto.fractionatorRecipes = null; Cargo.incTable = null;
             ItemProto.fuelNeeds = null; ItemProto.catalystNeeds = null; LabComponent.matrixIds = null;
+            AIOAssembler.AioAssemblerPlugin.Storages.Clear();
+            HoneyIShrunkTheFactory.HoneyPlugin.DoubleRecipes.Clear(); HoneyIShrunkTheFactory.HoneyPlugin.DoubleChargeEntities.Clear();
         }
         public void Frames(int count) { for (int i = 0; i < count; i++) Logic.OnFactoryFrameEnd(); }
         public static ItemProto Item(int id, int stackSize = 100, int ability = 0, int hpMax = 0)
