@@ -20,21 +20,19 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public string GUID { get; } public string Name { get; } public string Version { get; }
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
+        public string GUID { get; }
+        public BepInPlugin(string guid, string name, string version) { GUID = guid; }
     }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; } public DependencyFlags Flags { get; }
-        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { DependencyGUID = guid; Flags = flags; }
+        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { }
     }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInIncompatibility : Attribute
     {
-        public string IncompatibilityGUID { get; }
-        public BepInIncompatibility(string guid) { IncompatibilityGUID = guid; }
+        public BepInIncompatibility(string guid) { }
     }
 }
 namespace BepInEx.Bootstrap
@@ -45,10 +43,10 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public string SourceName { get; }
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
-        public void LogInfo(object data) { Console.WriteLine("[Info   :" + SourceName + "] " + data); }
-        public void LogError(object data) { Console.WriteLine("[Error  :" + SourceName + "] " + data); }
+        readonly string sourceName;
+        public ManualLogSource(string sourceName) { this.sourceName = sourceName; }
+        public void LogInfo(object data) { Console.WriteLine("[Info   :" + sourceName + "] " + data); }
+        public void LogError(object data) { Console.WriteLine("[Error  :" + sourceName + "] " + data); }
     }
 }
 namespace BepInEx.Configuration
@@ -56,18 +54,18 @@ namespace BepInEx.Configuration
     public abstract class AcceptableValueBase { public abstract object Clamp(object value); }
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public T MinValue { get; } public T MaxValue { get; }
-        public AcceptableValueRange(T minValue, T maxValue) { MinValue = minValue; MaxValue = maxValue; }
+        readonly T minValue, maxValue;
+        public AcceptableValueRange(T minValue, T maxValue) { this.minValue = minValue; this.maxValue = maxValue; }
         public override object Clamp(object value)
         {
             T item = (T)value;
-            return item.CompareTo(MinValue) < 0 ? MinValue : item.CompareTo(MaxValue) > 0 ? MaxValue : item;
+            return item.CompareTo(minValue) < 0 ? minValue : item.CompareTo(maxValue) > 0 ? maxValue : item;
         }
     }
     public class ConfigDescription
     {
-        public string Description { get; } public AcceptableValueBase AcceptableValues { get; }
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) { Description = description; AcceptableValues = acceptableValues; }
+        public AcceptableValueBase AcceptableValues { get; }
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) { AcceptableValues = acceptableValues; }
     }
     public class ConfigEntry<T>
     {
