@@ -39,9 +39,16 @@ namespace QuavaVex.QuantumConduit.Tests
             state.ForPlanet(5).MkII = 9;
             Assert.Throws<InvalidDataException>(() => state.Import(new BinaryReader(new MemoryStream(Data(magic, version, count, planet, points, 0L, 0L)))));
             Assert.Equal(9, state.ForPlanet(5).MkII);
+            Assert.Single(state.Accounts);
+        }
+
+        [Fact]
+        public void ImportRefusesARepeatedPlanetAndShortData()
+        {
+            SaveState state = new SaveState();
             Assert.Throws<InvalidDataException>(() => state.Import(new BinaryReader(new MemoryStream(Data(0x51434E44, 1, 2, 3, 1L, 3, 1L)))));
             Assert.Throws<EndOfStreamException>(() => state.Import(new BinaryReader(new MemoryStream(Data(0x51434E44, 2, 1, 3, 1L)))));
-            Assert.Single(state.Accounts);
+            Assert.Empty(state.Accounts);
         }
 
         [Fact]
