@@ -75,26 +75,16 @@ namespace QuavaVex.QuantumConduit.Tests
         }
 
         static void Load(IModCanSave plugin, byte[] data) { plugin.Import(new BinaryReader(new MemoryStream(data))); }
-        static byte[] Credit(int version, params long[] values)
-        {
-            MemoryStream stream = new MemoryStream();
-            using (BinaryWriter writer = new BinaryWriter(stream))
-            {
-                writer.Write(0x51434E44); writer.Write(version); writer.Write(1); writer.Write(7);
-                foreach (long value in values) writer.Write(value);
-            }
-            return stream.ToArray();
-        }
 
         [Fact]
         public void SaveLoadAndLeaveAGame()
         {
             IModCanSave save = Start();
-            byte[] credit = Credit(2, 500, 20, 30);
+            byte[] credit = World.Bytes(0x51434E44, 2, 1, 7, 500L, 20L, 30L);
             Load(save, credit);
             Assert.Equal(credit, Save(save));
-            Load(save, Credit(1, 500));
-            Assert.Equal(Credit(2, 500, 0, 0), Save(save));
+            Load(save, World.Bytes(0x51434E44, 1, 1, 7, 500L));
+            Assert.Equal(World.Bytes(0x51434E44, 2, 1, 7, 500L, 0L, 0L), Save(save));
             save.IntoOtherSave();
             byte[] empty = Save(save);
             Assert.Equal(12, empty.Length);

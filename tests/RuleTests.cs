@@ -18,14 +18,6 @@ namespace QuavaVex.QuantumConduit.Tests
             Assert.Equal(int.MaxValue, TransferMath.Multiply(int.MaxValue, 3));
         }
 
-        static byte[] Data(params object[] values)
-        {
-            MemoryStream stream = new MemoryStream();
-            using (BinaryWriter writer = new BinaryWriter(stream))
-                foreach (object value in values) { if (value is long wide) writer.Write(wide); else writer.Write((int)value); }
-            return stream.ToArray();
-        }
-
         [Theory]
         [InlineData(0x12345678, 2, 0, 1, 0L)]
         [InlineData(0x51434E44, 3, 0, 1, 0L)]
@@ -37,7 +29,7 @@ namespace QuavaVex.QuantumConduit.Tests
         {
             SaveState state = new SaveState();
             state.ForPlanet(5).MkII = 9;
-            Assert.Throws<InvalidDataException>(() => state.Import(new BinaryReader(new MemoryStream(Data(magic, version, count, planet, points, 0L, 0L)))));
+            Assert.Throws<InvalidDataException>(() => state.Import(new BinaryReader(new MemoryStream(World.Bytes(magic, version, count, planet, points, 0L, 0L)))));
             Assert.Equal(9, state.ForPlanet(5).MkII);
             Assert.Single(state.Accounts);
         }
@@ -46,8 +38,8 @@ namespace QuavaVex.QuantumConduit.Tests
         public void ImportRefusesARepeatedPlanetAndShortData()
         {
             SaveState state = new SaveState();
-            Assert.Throws<InvalidDataException>(() => state.Import(new BinaryReader(new MemoryStream(Data(0x51434E44, 1, 2, 3, 1L, 3, 1L)))));
-            Assert.Throws<EndOfStreamException>(() => state.Import(new BinaryReader(new MemoryStream(Data(0x51434E44, 2, 1, 3, 1L)))));
+            Assert.Throws<InvalidDataException>(() => state.Import(new BinaryReader(new MemoryStream(World.Bytes(0x51434E44, 1, 2, 3, 1L, 3, 1L)))));
+            Assert.Throws<EndOfStreamException>(() => state.Import(new BinaryReader(new MemoryStream(World.Bytes(0x51434E44, 2, 1, 3, 1L)))));
             Assert.Empty(state.Accounts);
         }
 

@@ -77,6 +77,16 @@ namespace QuavaVex.QuantumConduit.Tests
             AIOAssembler.AioAssemblerPlugin.Storages.Clear();
             HoneyIShrunkTheFactory.HoneyPlugin.DoubleRecipes.Clear(); HoneyIShrunkTheFactory.HoneyPlugin.DoubleChargeEntities.Clear();
         }
+        /// <summary>
+        /// Writes ints and longs as save data does.
+        /// </summary>
+        public static byte[] Bytes(params object[] values)
+        {
+            MemoryStream stream = new MemoryStream();
+            using (BinaryWriter writer = new BinaryWriter(stream))
+                foreach (object value in values) { if (value is long wide) writer.Write(wide); else writer.Write((int)value); }
+            return stream.ToArray();
+        }
         public void Frames(int count) { for (int i = 0; i < count; i++) Logic.OnFactoryFrameEnd(); }
         public static ItemProto Item(int id, int stackSize = 100, int ability = 0, int hpMax = 0)
         {
