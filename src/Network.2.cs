@@ -201,7 +201,7 @@ namespace QuavaVex.QuantumConduit
             // Skips to the next destination when it cannot be read, wants nothing or is full.
             if (!Engine.ReadDestination(supplier, place, this, out room) || !room.Demand || room.Count >= room.Limit) { ++target; return; }
             // Interstellar routing moves goods only between different factories.
-            if (Interstellar && ReferenceEquals(supplier.Factory, place.Factory)) { ++source; return; }
+            if (Interstellar && ReferenceEquals(supplier.Factory, place.Factory)) { ++target; return; }
             int limit = engine.Move(supplier, place, this, budget);
             // Move returns the count moved; zero treats this destination as unusable for the
             // supplier.

@@ -8,16 +8,19 @@ namespace QuavaVex.QuantumConduit.Tests
     public sealed class LogisticsTests : HostTest
     {
         [Theory]
-        [InlineData(true, 50)]
-        [InlineData(false, 0)]
-        public void RemoteSupplyFeedsRemoteDemandOnAnotherPlanet(bool interstellar, int arrived)
+        [InlineData(true, 0, 50)]
+        [InlineData(true, 6, 50)]
+        [InlineData(false, 0, 0)]
+        public void RemoteSupplyFeedsRemoteDemandOnAnotherPlanet(bool interstellar, int demandsBeside, int arrived)
         {
             Start();
-            Set("Logistics", "EnableInterstellar", interstellar);
+            Set("Logistics", "EnableInterstellar", interstellar); Set("Performance", "OperationsPerTick", 64);
             World world = new World(); World.Item(1101);
-            StationComponent supply = World.Station(world.Planet(), true, new StationStore { itemId = 1101, count = 50, max = 100, remoteLogic = ELogisticStorage.Supply });
+            PlanetFactory home = world.Planet();
+            StationComponent supply = World.Station(home, true, new StationStore { itemId = 1101, count = 50, max = 100, remoteLogic = ELogisticStorage.Supply });
+            for (int i = 0; i < demandsBeside; i++) World.Station(home, true, new StationStore { itemId = 1101, max = 100, remoteLogic = ELogisticStorage.Demand });
             StationComponent demand = World.Station(world.Planet(), true, new StationStore { itemId = 1101, max = 100, remoteLogic = ELogisticStorage.Demand });
-            world.Frames(30);
+            world.Frames(9);
             Assert.Equal((50 - arrived, arrived), (supply.storage[0].count, demand.storage[0].count));
         }
 
