@@ -57,14 +57,14 @@ namespace QuavaVex.QuantumConduit
             // A different GameData means a new session. The loaded credit survives only if Import
             // ran since the last rebind; otherwise the credit is cleared along with the cached
             // networks.
-            if (!object.ReferenceEquals(bound, data)) { bool first = imported; Reset(!first); bound = data; }
+            if (!object.ReferenceEquals(bound, data)) { Reset(!imported); bound = data; }
             // The factory count is clamped to the array length so that a larger count cannot index
             // past it.
             int count = data.factories == null ? 0 : Math.Min(Math.Max(0, data.factoryCount), data.factories.Length);
             if (count == 0) return;
             // The array at least doubles and starts at four. Example: length 4 with 5 factories
             // gives 8, and length 0 with 5 factories gives 5.
-            if (networks.Length < count) { int replacement = Math.Max(count, Math.Max(4, networks.Length * 2)); Array.Resize(ref networks, replacement); }
+            if (networks.Length < count) Array.Resize(ref networks, Math.Max(count, Math.Max(4, networks.Length * 2)));
             long started = Stopwatch.GetTimestamp(); budget.Begin(Options.OperationsPerTick, Options.MillisecondsPerTick);
             int notificationBudget = 16;
             // Each notification also costs one unit of work, and at most 16 run per tick, so
@@ -80,15 +80,15 @@ namespace QuavaVex.QuantumConduit
                     if (notice.Mecha == null) notice.Port.NotifyAfterCommit();
                     else
                     {
-                        MechaNotice mecha = notice.Mecha;
-                        int count2 = mecha.Count, points = mecha.Points;
+                        MechaNotice pending = notice.Mecha;
+                        int notifiedCount = pending.Count, notifiedPoints = pending.Points;
                         // The accumulated totals are taken and zeroed before delivery, and
                         // clearing Pending lets further moves start a new queue entry.
-                        mecha.Pending = false; mecha.Count = mecha.Points = 0;
+                        pending.Pending = false; pending.Count = pending.Points = 0;
                         // Only the captured running player is accepted. Never reconstruct targeting
                         // from fields that can be commandeered, crater-teleported, or replaced.
-                        if (object.ReferenceEquals(data.mainPlayer, mecha.Player))
-                            mecha.Player.NotifyDeliveryPackageAddItem(mecha.Item, count2, points);
+                        if (object.ReferenceEquals(data.mainPlayer, pending.Player))
+                            pending.Player.NotifyDeliveryPackageAddItem(pending.Item, notifiedCount, notifiedPoints);
                     }
                 }
                 catch (Exception exception)
