@@ -86,10 +86,10 @@ namespace QuavaVex.QuantumConduit
                 if ((due & 3) == 3 && RefillAioInput(engine, budget)) return;
                 if (due == 4)
                 {
-                    FactorySystem t = Factory == null ? null : Factory.factorySystem;
+                    FactorySystem system = Factory == null ? null : Factory.factorySystem;
                     // Bound gives the exclusive end of the fractionator ids, e.g. cursor 0 gives
                     // 1, so nothing is recycled.
-                    int bound = t == null ? 1 : Bound(t.fractionatorPool, t.fractionatorCursor);
+                    int bound = system == null ? 1 : Bound(system.fractionatorPool, system.fractionatorCursor);
                     if (fractionatorIndex >= bound) fractionatorIndex = 1;
                     if (fractionatorIndex < bound) engine.RecycleFractionator(this, fractionatorIndex++, budget);
                     return;
@@ -181,9 +181,9 @@ namespace QuavaVex.QuantumConduit
             // A phase ends when either side runs out.
             if (source >= supplierCount || target >= destinations.Count)
             {
-                // In the producer-to-store phase of the route for item 1120, running out of stores
+                // In the producer-to-store phase of the hydrogen route, running out of stores
                 // while producers remain starts the overflow pass.
-                if (phase == 2 && !Interstellar && engine.Options.SmartTankHydrogenOverflow && Active.Map.TryGetValue(1120, out ItemRoute hydrogen) && item == hydrogen && source < supplierCount && target >= destinations.Count)
+                if (phase == 2 && !Interstellar && engine.Options.SmartTankHydrogenOverflow && Active.Map.TryGetValue(Port.Hydrogen, out ItemRoute hydrogen) && item == hydrogen && source < supplierCount && target >= destinations.Count)
                 { target = 0; overflowTank = default(Port); phase = 3; return; }
                 source = target = 0;
                 if (++phase > 2) { phase = 0; ++group; }
@@ -202,18 +202,18 @@ namespace QuavaVex.QuantumConduit
             if (!Engine.ReadDestination(supplier, place, this, out room) || !room.Demand || room.Count >= room.Limit) { ++target; return; }
             // Interstellar routing moves goods only between different factories.
             if (Interstellar && ReferenceEquals(supplier.Factory, place.Factory)) { ++target; return; }
-            int limit = engine.Move(supplier, place, this, budget);
+            int moved = engine.Move(supplier, place, this, budget);
             // Move returns the count moved; zero treats this destination as unusable for the
             // supplier.
-            if (limit <= 0) { ++target; return; }
+            if (moved <= 0) { ++target; return; }
             StackState supplierState, destinationState;
             // The supplier is used up when the move took all it had, except a combined-storage
             // output that still reads stock.
-            if (limit >= haveState.Available) { if (supplier.Kind != PortKind.AioOutput || !supplier.Read(out supplierState, false) || supplierState.Available <= 0) ++source; }
+            if (moved >= haveState.Available) { if (supplier.Kind != PortKind.AioOutput || !supplier.Read(out supplierState, false) || supplierState.Available <= 0) ++source; }
             // Example: available 50, room 20 (limit 100, count 80), 20 moved: the target advances
             // because 20 fills the room, and the source stays because 20 is less than 50.
             if (place.Kind == PortKind.AioInput) { if (!place.Read(out destinationState, false) || destinationState.Count >= destinationState.Limit) ++target; }
-            else if (limit >= room.Limit - room.Count || limit < haveState.Available) ++target;
+            else if (moved >= room.Limit - room.Count || moved < haveState.Available) ++target;
         }
         /// <summary>
         /// Phase 3 visits each store once; any store with room ends the pass, and a full tank is
@@ -238,12 +238,12 @@ namespace QuavaVex.QuantumConduit
             // Ends the pass when no full tank was found or the tank has gained room.
             if (!overflowTank.Read(out StackState check, false) || !check.Demand || check.Limit <= 0 || check.Count < check.Limit) { source = target = phase = 0; ++group; return; }
             Port hydrogen = item.ProducerAt(source++, round);
-            if (hydrogen.Kind != PortKind.AssemblerOutput || hydrogen.Item != 1120) return;
-            StackState state2; if (!hydrogen.Read(out state2, false) || state2.Count <= 0) return;
+            if (hydrogen.Kind != PortKind.AssemblerOutput || hydrogen.Item != Port.Hydrogen) return;
+            StackState produced; if (!hydrogen.Read(out produced, false) || produced.Count <= 0) return;
             int[] products = Factory.factorySystem.assemblerPool[hydrogen.Index].recipeExecuteData.products;
-            // Only assembler outputs of item 1120 from recipes with more than one product are
+            // Only assembler outputs of hydrogen from recipes with more than one product are
             // emptied by writing count and points 0; single-product recipes are left alone.
-            if (products.Length > 1) hydrogen.Write(state2, 0, 0);
+            if (products.Length > 1) hydrogen.Write(produced, 0, 0);
         }
         /// <summary>
         /// Sprays one station slot per call, walking slots and then station ids, and wrapping to id
@@ -345,11 +345,11 @@ namespace QuavaVex.QuantumConduit
         {
             port = new Port(); state = new StackState();
             // The route must exist in Active and be marked active.
-            if (!Active.Map.TryGetValue(1141 + tier, out ItemRoute off) || !off.Active) return false;
-            while (spraySource[tier] < off.ProducerCount || sprayStore[tier] < off.Stores.Count) {
+            if (!Active.Map.TryGetValue(1141 + tier, out ItemRoute route) || !route.Active) return false;
+            while (spraySource[tier] < route.ProducerCount || sprayStore[tier] < route.Stores.Count) {
                 if (!budget.Spend()) return false;
-                bool producer = spraySource[tier] < off.ProducerCount;
-                port = producer ? off.ProducerAt(spraySource[tier], 0) : off.Stores[sprayStore[tier]];
+                bool producer = spraySource[tier] < route.ProducerCount;
+                port = producer ? route.ProducerAt(spraySource[tier], 0) : route.Stores[sprayStore[tier]];
                 if (port.Read(out state, false) && state.Supply && state.Available > 0) return true;
                 if (producer) ++spraySource[tier]; else ++sprayStore[tier];
             }
@@ -367,13 +367,13 @@ namespace QuavaVex.QuantumConduit
                 ItemProto proto = LDB.items.Select(1141 + tier);
                 if (proto == null || proto.Ability <= 0) continue;
                 if (account.Get(tier) > 0) return tier;
-                if (proto.HpMax > 0 && FindSpraySource(tier, budget, out Port port, out StackState state)) return tier;
+                if (proto.HpMax > 0 && FindSpraySource(tier, budget, out _, out _)) return tier;
             }
             return -1;
         }
         /// <summary>
         /// Consumes spray items from sources until the tier's balance reaches wanted or sources run
-        /// out, and returns the balance. The balance is kept below 1e15.
+        /// out, and returns the balance. The balance is kept below SaveState.MaximumCredit.
         /// </summary>
         public long TopUp(long wanted, Engine engine, WorkBudget budget, int tier = 2)
         {
@@ -382,7 +382,7 @@ namespace QuavaVex.QuantumConduit
             ItemProto proto = LDB.items.Select(1141 + tier);
             if (account.Get(tier) >= wanted || proto == null || proto.Ability <= 0 || proto.HpMax <= 0) return account.Get(tier);
             while (account.Get(tier) < wanted && FindSpraySource(tier, budget, out Port port, out StackState state)) {
-                long boosted = (long)proto.HpMax * proto.Ability; if (boosted <= 0 || boosted > 1000000000000000L) return account.Get(tier);
+                long boosted = (long)proto.HpMax * proto.Ability; if (boosted <= 0 || boosted > SaveState.MaximumCredit) return account.Get(tier);
                 // Whole items needed, rounded up, at most what the source holds. Example: wanted
                 // 1000, balance 100, HpMax 60, Ability 5: boosted 300, so ceil(900 / 300) = 3
                 // items.
@@ -394,10 +394,10 @@ namespace QuavaVex.QuantumConduit
                     int inc = Cargo.incTable != null && level >= 0 && level < Cargo.incTable.Length ? Math.Max(0, Cargo.incTable[level]) : 0;
                     // incTable gives a bonus per thousand, added with +100 before dividing by
                     // 1000; e.g. HpMax 60, inc 250 gives 60 + 15100 / 1000 = 75.
-                    long effectiveHp = proto.HpMax + ((long)proto.HpMax * inc + 100) / 1000; if (effectiveHp > 1000000000000000L / proto.Ability) return account.Get(tier);
+                    long effectiveHp = proto.HpMax + ((long)proto.HpMax * inc + 100) / 1000; if (effectiveHp > SaveState.MaximumCredit / proto.Ability) return account.Get(tier);
                     long gain = effectiveHp * proto.Ability;
-                    // Limits the items so the balance stays under 1e15.
-                    int affordable = (int)Math.Min(choose, (1000000000000000L - account.Get(tier)) / Math.Max(1, gain));
+                    // Limits the items so the balance stays under SaveState.MaximumCredit.
+                    int affordable = (int)Math.Min(choose, (SaveState.MaximumCredit - account.Get(tier)) / Math.Max(1, gain));
                     if (affordable <= 0) return account.Get(tier);
                     // Removes the items and their points from the source, credits gain per item,
                     // records the use and notifies.
@@ -425,7 +425,7 @@ namespace QuavaVex.QuantumConduit
                 if (data.factories == null || scanFactory >= Math.Min(data.factoryCount, data.factories.Length)) return true;
                 factory = data.factories[scanFactory]; kind = PortKind.Station;
                 if (factory == null) { ++scanFactory; index = 1; slot = 0; return false; }
-            } else if (stage >= 25) return true;
+            } else if (stage >= (int)PortKind.Count) return true;
             else kind = (PortKind)stage;
             int end = End(factory, kind, engine);
             // Past the last entity, the scan moves to the next kind or factory and restarts at
@@ -517,10 +517,8 @@ namespace QuavaVex.QuantumConduit
             Port p = new Port { Factory = f, Kind = kind, Index = n, Slot = s, StackSize = Math.Max(1, stack) };
             FactorySystem sys = f.factorySystem; PowerSystem ps = f.powerSystem;
             switch (kind) {
-                case PortKind.AssemblerInput: p.Item = (kind == PortKind.AssemblerInput ? sys.assemblerPool[n].recipeExecuteData.requires : sys.assemblerPool[n].recipeExecuteData.products)[s]; p.Recipe = sys.assemblerPool[n].recipeId; break;
-                case PortKind.AssemblerOutput: p.Item = (kind == PortKind.AssemblerInput ? sys.assemblerPool[n].recipeExecuteData.requires : sys.assemblerPool[n].recipeExecuteData.products)[s]; p.Recipe = sys.assemblerPool[n].recipeId; break;
-                case PortKind.LabInput: p.Item = (kind == PortKind.LabInput ? sys.labPool[n].recipeExecuteData.requires : sys.labPool[n].recipeExecuteData.products)[s]; p.Recipe = sys.labPool[n].recipeId; break;
-                case PortKind.LabOutput: p.Item = (kind == PortKind.LabInput ? sys.labPool[n].recipeExecuteData.requires : sys.labPool[n].recipeExecuteData.products)[s]; p.Recipe = sys.labPool[n].recipeId; break;
+                case PortKind.AssemblerInput: case PortKind.AssemblerOutput: p.Item = (kind == PortKind.AssemblerInput ? sys.assemblerPool[n].recipeExecuteData.requires : sys.assemblerPool[n].recipeExecuteData.products)[s]; p.Recipe = sys.assemblerPool[n].recipeId; break;
+                case PortKind.LabInput: case PortKind.LabOutput: p.Item = (kind == PortKind.LabInput ? sys.labPool[n].recipeExecuteData.requires : sys.labPool[n].recipeExecuteData.products)[s]; p.Recipe = sys.labPool[n].recipeId; break;
                 case PortKind.ResearchInput: p.Item = Port.Has(LabComponent.matrixIds, s) ? LabComponent.matrixIds[s] : 0; p.Recipe = sys.labPool[n].techId; break;
                 case PortKind.MinerOutput: p.Item = sys.minerPool[n].productId; break;
                 case PortKind.Fuel: PowerGeneratorComponent g = ps.genPool[n]; p.Item = g.fuelId > 0 ? g.fuelId : (g.curFuelId > 0 ? g.curFuelId : ItemProto.fuelNeeds[g.fuelMask][s]); break;
@@ -535,8 +533,8 @@ namespace QuavaVex.QuantumConduit
                 case PortKind.Ejector: p.Item = sys.ejectorPool[n].bulletId; break;
                 case PortKind.Silo: p.Item = sys.siloPool[n].bulletId; break;
                 case PortKind.Turret: p.Item = f.defenseSystem.turrets.buffer[n].itemId; break;
-                // Item order: the cell's item, then its filter, then 1120.
-                case PortKind.Box: StorageComponent.GRID cell = f.factoryStorage.storagePool[n].grids[s]; p.Item = cell.itemId > 0 ? cell.itemId : (cell.filter > 0 ? cell.filter : 1120); break;
+                // Item order: the cell's item, then its filter, then hydrogen.
+                case PortKind.Box: StorageComponent.GRID cell = f.factoryStorage.storagePool[n].grids[s]; p.Item = cell.itemId > 0 ? cell.itemId : (cell.filter > 0 ? cell.filter : Port.Hydrogen); break;
                 case PortKind.AioInput: IReadOnlyList<int> items = AioRouting.GetItems(f, f.factoryStorage.storagePool[n]); if (items != null && s < items.Count) p.Item = items[s]; break;
                 case PortKind.AioOutput:
                     // Only the first grid holding an item gets it; later grids with the same item
@@ -544,8 +542,8 @@ namespace QuavaVex.QuantumConduit
                     // item, since Scan adds those through the combined-storage input pass.
                     StorageComponent.GRID[] grids = f.factoryStorage.storagePool[n].grids; if (grids[s].count > 0) { int item = grids[s].itemId; for (int prior = 0; prior < s; prior++) if (grids[prior].itemId == item && grids[prior].count > 0) return p; p.Item = item; if (AioRouting.IsConfiguredOutput(p)) p.Item = 0; }
                     break;
-                // Empty tanks fall back to item 1120.
-                case PortKind.Tank: TankComponent tank = f.factoryStorage.tankPool[n]; p.Item = tank.fluidId > 0 ? tank.fluidId : 1120; break;
+                // Empty tanks fall back to hydrogen.
+                case PortKind.Tank: TankComponent tank = f.factoryStorage.tankPool[n]; p.Item = tank.fluidId > 0 ? tank.fluidId : Port.Hydrogen; break;
                 case PortKind.Station: p.Item = f.transport.stationPool[n].storage[s].itemId; break;
                 case PortKind.Warper: p.Item = 1210; break;
                 case PortKind.Trash: var list = engine.Trash.ForPlanet(f.planet == null ? 0 : f.planet.id); if (list != null && n - 1 < list.Count) { p.Index = list[n - 1]; GameData data = f.gameData; if (data != null && data.trashSystem != null && data.trashSystem.container != null && Port.Has(data.trashSystem.container.trashObjPool, p.Index)) p.Item = data.trashSystem.container.trashObjPool[p.Index].item; } break;
