@@ -45,9 +45,9 @@ namespace QuavaVex.QuantumConduit
             if (!Map.TryGetValue(port.Item, out route)) { route = new ItemRoute(); Map.Add(port.Item, route); }
             // Active makes the route appear in Items only once until it is cleared.
             if (!route.Active) { route.Active = true; Items.Add(route); }
-            // Item 1120 in a box, a tank or a station with RemoteRole 0 is always a store,
+            // Hydrogen in a box, a tank or a station with RemoteRole 0 is always a store,
             // whatever its flags.
-            if (port.Item == 1120 && (port.Kind == PortKind.Box || port.Kind == PortKind.Tank ||
+            if (port.Item == Port.Hydrogen && (port.Kind == PortKind.Box || port.Kind == PortKind.Tank ||
                 (port.Kind == PortKind.Station && port.RemoteRole == 0)))
             { route.Stores.Add(port); return; }
             // A port that both supplies and demands is a store; supply alone makes a producer, and
