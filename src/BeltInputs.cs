@@ -17,7 +17,7 @@ namespace QuavaVex.QuantumConduit
             if (entityId <= 0 || conn == null || entityId >= conn.Length / 16) return false;
             EntityData[] entities = factory.entityPool;
             FactorySystem system = factory.factorySystem;
-            InserterComponent[] poolI = system == null ? null : system.inserterPool;
+            InserterComponent[] inserters = system == null ? null : system.inserterPool;
             int baseIndex = entityId * 16;
             for (int slot = 0; slot < 16; slot++)
             {
@@ -35,8 +35,8 @@ namespace QuavaVex.QuantumConduit
                 if (entities[linkedEntity].beltId > 0) return true;
 
                 int inserterId = entities[linkedEntity].inserterId;
-                if (inserterId <= 0 || !Port.Has(poolI, inserterId)) continue;
-                InserterComponent inserter = poolI[inserterId];
+                if (inserterId <= 0 || !Port.Has(inserters, inserterId)) continue;
+                InserterComponent inserter = inserters[inserterId];
                 int pickup = inserter.pickTarget;
                 // An inserter counts only when its records agree that it is this linked entity,
                 // that it inserts into this machine, and that it picks up from a live belt entity.

@@ -17,11 +17,11 @@ namespace QuavaVex.QuantumConduit
 
         internal static void Bind(Type plugin)
         {
-            MethodInfo planet = plugin.GetMethod("UsesDoubleInputBuffer", BindingFlags.Public | BindingFlags.Static);
+            MethodInfo recipe = plugin.GetMethod("UsesDoubleInputBuffer", BindingFlags.Public | BindingFlags.Static);
             MethodInfo exchanger = plugin.GetMethod("UsesDoubleChargeInputBuffer", BindingFlags.Public | BindingFlags.Static);
             // Passing false makes CreateDelegate return null on a signature mismatch instead of
             // throwing, which leaves the normal limit in place.
-            usesDoubleInputBuffer = planet == null ? null : (Func<RecipeExecuteData, bool>)Delegate.CreateDelegate(typeof(Func<RecipeExecuteData, bool>), planet, false);
+            usesDoubleInputBuffer = recipe == null ? null : (Func<RecipeExecuteData, bool>)Delegate.CreateDelegate(typeof(Func<RecipeExecuteData, bool>), recipe, false);
             usesDoubleChargeInputBuffer = exchanger == null ? null : (Func<PlanetFactory, int, bool>)Delegate.CreateDelegate(typeof(Func<PlanetFactory, int, bool>), exchanger, false);
         }
 
