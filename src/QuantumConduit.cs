@@ -197,9 +197,9 @@ internal struct Port {
   }
  }}
 /// <summary>
-/// Tier 0 selects MkI, tier 1 selects MkII, and any other tier selects Points.
+/// Tier 0 selects MkI, tier 1 selects MkII, and any other tier selects MkIII.
 /// </summary>
-internal sealed class SprayAccount{public long Points,MkI,MkII;public long Get(int tier){return tier==1?MkII:tier==0?MkI:Points;}public void Set(int tier,long value){if(tier==0)MkI=value;else if(tier==1)MkII=value;else Points=value;}}
+internal sealed class SprayAccount{public long MkIII,MkI,MkII;public long Get(int tier){return tier==1?MkII:tier==0?MkI:MkIII;}public void Set(int tier,long value){if(tier==0)MkI=value;else if(tier==1)MkII=value;else MkIII=value;}}
 internal sealed class SaveState {
  /// <summary>
  /// The header value is written first and must match on import.
@@ -218,17 +218,17 @@ internal sealed class SaveState {
  }
  public void Clear(){Accounts.Clear();}
  /// <summary>
- /// Layout: magic, version and count, then for each account the planet id followed by Points, MkI
+ /// Layout: magic, version and count, then for each account the planet id followed by MkIII, MkI
  /// and MkII as longs.
  /// </summary>
  public void Export(BinaryWriter writer){
   writer.Write(Magic);writer.Write(Version);writer.Write(Accounts.Count);
   foreach(KeyValuePair<int,SprayAccount> item in Accounts){
-   SprayAccount account=item.Value;writer.Write(item.Key);writer.Write(account.Points);writer.Write(account.MkI);writer.Write(account.MkII);
+   SprayAccount account=item.Value;writer.Write(item.Key);writer.Write(account.MkIII);writer.Write(account.MkI);writer.Write(account.MkII);
   }
  }
  /// <summary>
- /// Version 1 stored only Points, so MkI and MkII read as 0. Everything is checked into a temporary
+ /// Version 1 stored only MkIII, so MkI and MkII read as 0. Everything is checked into a temporary
  /// map first, so a throw leaves the current accounts unchanged. Non-positive planets, duplicates
  /// and values outside 0 to MaximumCredit are rejected.
  /// </summary>
@@ -239,9 +239,9 @@ internal sealed class SaveState {
   if(count<0||count>MaximumAccounts)throw new InvalidDataException("Invalid planet account count.");
   var imported=new Dictionary<int,SprayAccount>();
   for(int index=0;index<count;index++){
-   int planet=reader.ReadInt32();long points=reader.ReadInt64(),mkI=version==1?0L:reader.ReadInt64(),mkII=version==1?0L:reader.ReadInt64();
-   if(planet<=0||points<0||points>MaximumCredit||mkI<0||mkI>MaximumCredit||mkII<0||mkII>MaximumCredit||imported.ContainsKey(planet))throw new InvalidDataException("Invalid spray credit account.");
-   imported.Add(planet,new SprayAccount{Points=points,MkI=mkI,MkII=mkII});
+   int planet=reader.ReadInt32();long mkIII=reader.ReadInt64(),mkI=version==1?0L:reader.ReadInt64(),mkII=version==1?0L:reader.ReadInt64();
+   if(planet<=0||mkIII<0||mkIII>MaximumCredit||mkI<0||mkI>MaximumCredit||mkII<0||mkII>MaximumCredit||imported.ContainsKey(planet))throw new InvalidDataException("Invalid spray credit account.");
+   imported.Add(planet,new SprayAccount{MkIII=mkIII,MkI=mkI,MkII=mkII});
   }
   Accounts.Clear();foreach(KeyValuePair<int,SprayAccount> item in imported)Accounts.Add(item.Key,item.Value);
  }
