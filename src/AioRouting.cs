@@ -123,9 +123,9 @@ namespace QuavaVex.QuantumConduit
             ItemProto proto = input ? LDB.items.Select(port.Item) : null;
             int emptyGrid = -1;
             int emptyStack = 0;
-            for (int indexAt = 0; indexAt < scanLimit; indexAt++)
+            for (int gridIndex = 0; gridIndex < scanLimit; gridIndex++)
             {
-                StorageComponent.GRID grid = box.grids[indexAt];
+                StorageComponent.GRID grid = box.grids[gridIndex];
                 // Grids with a negative count or negative points are skipped, as are grids holding
                 // another item. Inputs also consider empty grids.
                 if (grid.count < 0 || grid.inc < 0 || (grid.itemId != port.Item && (!input || grid.itemId != 0))) continue;
@@ -143,7 +143,7 @@ namespace QuavaVex.QuantumConduit
                         // Only the first clean empty grid is kept, as a fallback for when no
                         // partial stack of the item is found.
                         if (emptyGrid >= 0) continue;
-                        emptyGrid = indexAt;
+                        emptyGrid = gridIndex;
                         emptyStack = stack;
                         continue;
                     }
@@ -158,7 +158,7 @@ namespace QuavaVex.QuantumConduit
                     // only what exceeds the reserve.
                     state.Available = Math.Min(grid.count, surplus);
                 }
-                state.Grid = indexAt;
+                state.Grid = gridIndex;
                 state.Count = grid.count;
                 state.Points = grid.inc;
                 break;

@@ -282,14 +282,14 @@ namespace QuavaVex.QuantumConduit
         {
             if (Active.AioStorage.Count == 0) return;
             if (aioSprayPort >= Active.AioStorage.Count) { aioSprayPort = 0; aioSprayGrid = 0; }
-            int rawIndex = Active.AioStorage[aioSprayPort];
+            int storageIndex = Active.AioStorage[aioSprayPort];
             StorageComponent[] pool = Factory.factoryStorage.storagePool;
-            StorageComponent box = Port.Has(pool, rawIndex) ? pool[rawIndex] : null;
+            StorageComponent box = Port.Has(pool, storageIndex) ? pool[storageIndex] : null;
             if (box == null || box.grids == null || aioSprayGrid >= Math.Min(box.size, box.grids.Length)) { ++aioSprayPort; aioSprayGrid = 0; return; }
             int grid = aioSprayGrid++, item = box.grids[grid].itemId;
             // The grid cursor has already advanced, so an empty grid just passes its turn.
             if (item <= 0 || box.grids[grid].count <= 0) return;
-            Port port = new Port { Factory = Factory, Kind = PortKind.AioOutput, Index = rawIndex, Item = item };
+            Port port = new Port { Factory = Factory, Kind = PortKind.AioOutput, Index = storageIndex, Item = item };
             // Items 1141 to 1143 use at least the tier of their own offset, e.g. item 1142 takes
             // tier 1 or 2; other items accept any tier.
             int preferred = item >= 1141 && item <= 1143 ? item - 1141 : 0;
