@@ -42,8 +42,8 @@ internal sealed class TrashIndex
         }
         int i = index++;
         if (container.trashObjPool[i].item <= 0 || container.trashObjPool[i].count <= 0) return;
-        TrashData data0 = container.trashDataPool[i];
-        int planet = data0.landPlanetId > 0 ? data0.landPlanetId : data0.nearPlanetId;
+        TrashData trashData = container.trashDataPool[i];
+        int planet = trashData.landPlanetId > 0 ? trashData.landPlanetId : trashData.nearPlanetId;
         if (planet <= 0) return;
         List<int> list;
         if (!building.Planets.TryGetValue(planet, out list))
